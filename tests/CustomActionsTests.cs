@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Forms;
 using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Win32;
@@ -121,46 +122,38 @@ namespace CustomActions.Tests
             }
         }
 
-        [Fact]
-        public void RemoveOldVersionsSketchupAsksOnlyWhenRegisteredAndNoExits()
+        // Nothing registered: Success with no prompt. The product registered: a prompt, and "No" gives
+        // UserExit.
+        private static void AssertAsksOnlyWhenRegistered(Func<Session, ActionResult> action, RegistryKey root, string key, string name)
         {
             using (Answer("No"))
             {
-                Assert.Equal(ActionResult.Success, CustomActions.RemoveOldVersionsSketchup(new Session()));
+                Assert.Equal(ActionResult.Success, action(new Session()));
             }
-            Write(Registry.CurrentUser, SketchupKey, "ProductName", "Old version");
+            Write(root, key, name, "Old version");
             try
             {
                 using (Answer("No"))
                 {
-                    Assert.Equal(ActionResult.UserExit, CustomActions.RemoveOldVersionsSketchup(new Session()));
+                    Assert.Equal(ActionResult.UserExit, action(new Session()));
                 }
             }
             finally
             {
-                Registry.CurrentUser.DeleteSubKeyTree(SketchupKey);
+                root.DeleteSubKeyTree(key);
             }
+        }
+
+        [Fact]
+        public void RemoveOldVersionsSketchupAsksOnlyWhenRegisteredAndNoExits()
+        {
+            AssertAsksOnlyWhenRegistered(CustomActions.RemoveOldVersionsSketchup, Registry.CurrentUser, SketchupKey, "ProductName");
         }
 
         [Fact]
         public void RemoveOldVersionsAsksOnlyWhenRegisteredAndNoExits()
         {
-            using (Answer("No"))
-            {
-                Assert.Equal(ActionResult.Success, CustomActions.RemoveOldVersions(new Session()));
-            }
-            Write(Registry.LocalMachine, UninstallKey, "UninstallString", "MsiExec.exe /X{200FB63A-4512-4B68-9BD5-4DF8ACBE3197}");
-            try
-            {
-                using (Answer("No"))
-                {
-                    Assert.Equal(ActionResult.UserExit, CustomActions.RemoveOldVersions(new Session()));
-                }
-            }
-            finally
-            {
-                Registry.LocalMachine.DeleteSubKeyTree(UninstallKey);
-            }
+            AssertAsksOnlyWhenRegistered(CustomActions.RemoveOldVersions, Registry.LocalMachine, UninstallKey, "UninstallString");
         }
     }
 }

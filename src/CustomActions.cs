@@ -111,28 +111,28 @@ namespace CustomActions
                 // deferred action with that property set.
                 string uuid= session["CustomActionData"];
 
-                int actsetupVersar = 1;
+                int activeSetupVersion = 1;
                 try
                 {
                     // A missing value gives the "0" default, so 1 is written. A stored "4" becomes
                     // "5". A value that is not a whole number throws and falls back to 1.
-                    actsetupVersar = Convert.ToInt32(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Active Setup\Installed Components\"+ uuid, "Version", "0"));
-                    actsetupVersar = actsetupVersar + 1;
+                    activeSetupVersion = Convert.ToInt32(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Active Setup\Installed Components\"+ uuid, "Version", "0"));
+                    activeSetupVersion = activeSetupVersion + 1;
                 }
                 catch
                 {
-                    actsetupVersar = 1;
+                    activeSetupVersion = 1;
                 }
 
-                Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Active Setup\Installed Components\" + uuid, "Version", actsetupVersar.ToString(), RegistryValueKind.String);
+                Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Active Setup\Installed Components\" + uuid, "Version", activeSetupVersion.ToString(), RegistryValueKind.String);
                 // The current user's copy gets the same version as HKLM, so Active Setup sees this
                 // user as up to date. Other users have a lower version and get the stub on their
                 // next logon.
-                Registry.SetValue(@"HKEY_CURRENT_USER\SOFTWARE\Microsoft\Active Setup\Installed Components\" + uuid, "Version", actsetupVersar.ToString(), RegistryValueKind.String);
+                Registry.SetValue(@"HKEY_CURRENT_USER\SOFTWARE\Microsoft\Active Setup\Installed Components\" + uuid, "Version", activeSetupVersion.ToString(), RegistryValueKind.String);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                session.Log(ex2.ToString());
+                session.Log(ex.ToString());
                 return ActionResult.Failure;
             }
 
